@@ -35,7 +35,7 @@ public interface IRepository
         string? language = null,
         CancellationToken cancellationToken = default,
         string fieldName = "files",
-        IDictionary<string, string>? fields = null);
+        IDictionary<string, string?>? fields = null);
 
     Task<HttpResponseWrapper<TResponse>> Put<TResponse>(
         string url,
@@ -43,7 +43,7 @@ public interface IRepository
         string? language = null,
         CancellationToken cancellationToken = default,
         string fieldName = "files",
-        IDictionary<string, string>? fields = null);
+        IDictionary<string, string?>? fields = null);
 
     /// <summary>
     /// Escape hatch for any method or body; content may be null for bodyless requests.
