@@ -251,7 +251,18 @@ public class Repository : IRepository
         // leaves the header off instead of sending an empty scheme.
         if (_tokenProvider != null)
         {
-            var token = await _tokenProvider.GetTokenAsync(cancellationToken);
+            string? token;
+            try
+            {
+                token = await _tokenProvider.GetTokenAsync(cancellationToken);
+            }
+            catch
+            {
+                // The request owns the content, so this also closes multipart file streams.
+                request.Dispose();
+                throw;
+            }
+
             if (!string.IsNullOrWhiteSpace(token))
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue(
@@ -476,7 +487,9 @@ public class Repository : IRepository
                 nameof(baseUriServer));
         }
 
-        return uri;
+        // A base path without a trailing slash gets one, so relative endpoints are appended below
+        // its last segment instead of replacing it.
+        return uri.AbsolutePath.EndsWith('/') ? uri : new Uri(uri, uri.AbsolutePath + "/");
     }
 
     /// <summary>
@@ -495,9 +508,10 @@ public class Repository : IRepository
         }
 
         var target = url.Trim();
-        // Anything without "://" is treated as relative, so a value like "mailto:x" is resolved
-        // under the base instead of rejected.
-        if (target.StartsWith('/') || !target.Contains("://", StringComparison.Ordinal))
+        // Anything without "://" before its query or fragment is treated as relative, so a value
+        // like "mailto:x" is resolved under the base instead of rejected, and a return link in the
+        // query leaves the endpoint relative.
+        if (target.StartsWith('/') || !target.Split('?', '#')[0].Contains("://", StringComparison.Ordinal))
         {
             return new Uri(_baseUri, target.TrimStart('/'));
         }

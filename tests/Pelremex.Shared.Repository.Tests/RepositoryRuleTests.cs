@@ -107,11 +107,12 @@ public class RepositoryRuleTests
     [InlineData("api/x", "http://host/base/api/x")]
     [InlineData("/api/x", "http://host/base/api/x")]
     [InlineData("https://other/y?z=1", "https://other/y?z=1")]
-    public async Task Url_ResolvesUnderBasePath_OrStaysAbsolute(string url, string expected)
+    [InlineData("api/x", "http://host/base/api/x", "http://host/base")]
+    public async Task Url_ResolvesUnderBasePath_OrStaysAbsolute(string url, string expected, string baseUrl = FakeServer.BaseUrl)
     {
         var server = FakeServer.Replying("1");
 
-        await server.Repository().Get<int>(url);
+        await server.Repository(services => services.AddPelremexRepository(baseUrl)).Get<int>(url);
 
         Assert.Equal(expected, server.Request!.RequestUri!.ToString());
     }
