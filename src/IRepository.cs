@@ -1,6 +1,4 @@
-using Pelremex.Shared.Repository;
 using Microsoft.AspNetCore.Components.Forms;
-using System.Text.Json;
 
 namespace Pelremex.Shared.Repository;
 
@@ -49,7 +47,7 @@ public interface IRepository
     /// Escape hatch for any method or body; content may be null for bodyless requests.
     /// </summary>
     Task<HttpResponseWrapper<TResponse>> Send<TResponse>(
-        System.Net.Http.HttpMethod method,
+        HttpMethod method,
         string url,
         HttpContent? content = null,
         string? language = null,
