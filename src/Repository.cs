@@ -276,8 +276,8 @@ public class Repository : IRepository
         return request;
     }
 
-    private HttpContent? Json<T>(T data) =>
-        JsonContent.Create(data, TypeInfo<T>(), null);
+    private HttpContent Json<T>(T data) =>
+        JsonContent.Create(data, TypeInfo<T>());
 
     /// <summary>
     /// The cast holds only if the resolver chain returns metadata for T; with no matching resolver
@@ -308,7 +308,7 @@ public class Repository : IRepository
             return default;
         }
 
-        return await JsonSerializer.DeserializeAsync(stream, TypeInfo<T>(), cancellationToken) ?? default;
+        return await JsonSerializer.DeserializeAsync(stream, TypeInfo<T>(), cancellationToken);
     }
 
     /// <summary>
@@ -543,8 +543,8 @@ public class Repository : IRepository
 
         // The invariant culture has an empty name, so "en" is sent instead of an empty
         // Accept-Language value.
-        var currentCulture = CultureInfo.CurrentUICulture.Name;
-        return string.IsNullOrEmpty(currentCulture) ? "en" : currentCulture;
+        var cultureName = CultureInfo.CurrentUICulture.Name;
+        return string.IsNullOrEmpty(cultureName) ? "en" : cultureName;
     }
 
     private static MultipartFormDataContent BuildMultipartContent(
