@@ -145,11 +145,10 @@ public class Repository : IRepository
     }
 
     /// <summary>
-    /// Sends a request to <paramref name="url"/> — server-relative (e.g. <c>"api/groups"</c>)
-    /// or absolute — with a <see cref="HttpRequestMessage"/> as the single funnel exit. When
-    /// <paramref name="content"/> is specified it is written verbatim (without serializing), ideal
-    /// for server endpoints typed as <c>Microsoft.AspNetCore.Http.IFormFile</c> or other
-    /// pre-built <see cref="HttpContent"/> bodies.
+    /// Sends a request to <paramref name="url"/>, server-relative (e.g. <c>"api/groups"</c>)
+    /// or absolute. When <paramref name="content"/> is specified it is written verbatim (without
+    /// serializing), ideal for server endpoints typed as <c>Microsoft.AspNetCore.Http.IFormFile</c>
+    /// or other pre-built <see cref="HttpContent"/> bodies.
     /// </summary>
     public Task<HttpResponseWrapper<TResponse>> Send<TResponse>(
         HttpMethod method,
@@ -496,7 +495,7 @@ public class Repository : IRepository
     /// Server-relative URLs (<c>"api/groups"</c>, <c>"/api/groups"</c>) are resolved against the
     /// base URL: the slash is removed so the endpoint is appended below the base path
     /// (without it, <c>new Uri(base, "/api")</c> would discard the path <c>/api-test</c>).
-    /// Absolute URLs are only accepted on the `http/https` scheme.
+    /// Absolute URLs are only accepted with the <c>http</c> or <c>https</c> scheme.
     /// </summary>
     private Uri BuildUri(string url)
     {

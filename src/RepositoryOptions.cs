@@ -5,13 +5,13 @@ using System.Text.Json.Serialization.Metadata;
 namespace Pelremex.Shared.Repository;
 
 /// <summary>
-/// Options for the goal-oriented <see cref="IRepository"/>.
+/// Options for <see cref="IRepository"/>.
 /// </summary>
 public sealed class RepositoryOptions
 {
     /// <summary>
     /// Message culture.
-    /// When it is <c>null</c>, the current culture is used according to BCP 47: <c>"es-ES"</c>, <c>"en-US", etc.</c>
+    /// When it is <c>null</c>, the current culture is used according to BCP 47: <c>"es-ES"</c>, <c>"en-US"</c>, etc.
     /// </summary>
     public string? DefaultLanguage { get; set; }
 
@@ -23,12 +23,12 @@ public sealed class RepositoryOptions
         = new(JsonSerializerDefaults.Web);
 
     /// <summary>
-    /// Intercepts connection exceptions (<see cref="HttpRequestException"/> and connect
-    /// timeouts): the wrapper comes back with <see cref="HttpResponseWrapper{T}.Error"/>
-    /// at <c>true</c> and a synthetic <see cref="HttpResponseWrapper{T}.HttpResponseMessage"/>,
-    /// instead of propagating the exception. Client timeouts configured with
-    /// <c>HttpClient.Timeout</c> (and not with a cancellation token) are intercepted too.
-    /// When <c>true</c>, every exception propagates.
+    /// When <c>false</c> (the default), connection exceptions (<see cref="HttpRequestException"/>
+    /// and connect timeouts) are intercepted: the wrapper comes back with
+    /// <see cref="HttpResponseWrapper{T}.Error"/> at <c>true</c> and a synthetic
+    /// <see cref="HttpResponseWrapper{T}.HttpResponseMessage"/>, instead of propagating the
+    /// exception. Client timeouts configured with <c>HttpClient.Timeout</c> (and not with a
+    /// cancellation token) are intercepted too. When <c>true</c>, every exception propagates.
     /// </summary>
     public bool ThrowExceptions { get; set; }
 
@@ -46,9 +46,9 @@ public sealed class RepositoryOptions
     public Action<HttpRequestMessage>? ConfigureRequest { get; set; }
 
     /// <summary>
-    /// Registers JSON context generators (AOT) consulted in order before the compatibility
-    /// fallback: the application context data to be deserialized stays trimmable and works
-    /// even when <see cref="JsonSerializer"/> has reflection serialization disabled.
+    /// Registers source-generated JSON contexts (AOT), consulted in order before the reflection
+    /// fallback, so the application's types stay trimmable and work even when
+    /// <see cref="JsonSerializer"/> has reflection serialization disabled.
     /// </summary>
     public RepositoryOptions UseJsonContext(params IJsonTypeInfoResolver[] contexts)
     {
@@ -77,12 +77,11 @@ public sealed class RepositoryOptions
     }
 
     /// <summary>
-    /// Blocks the options against modification (<see cref="JsonSerializerOptions"/> requirement
-    /// once it is used) and applies the compatibility fallback to the consumer — when nothing else
-    /// has been defined — only if the application has not disabled reflection serialization: the
-    /// repository receives DTOs from other modules and may build it without source-gen AOT
-    /// generation. In <c>AddPelremexRepository</c> this is applied as soon as the options are wired
-    /// so that the DI singleton is also readonly when injected.
+    /// Makes <see cref="JsonSerializerOptions"/> read-only (required once it is used) and, when no
+    /// resolver has been set and the application has not disabled reflection serialization, adds
+    /// the reflection fallback: the repository receives DTOs from other modules that may have no
+    /// source-generated context. <c>AddPelremexRepository</c> calls this as soon as the options are
+    /// configured, so the DI singleton is already read-only when injected.
     /// </summary>
     internal void Freeze()
     {
